@@ -15,7 +15,7 @@ namespace usb_loader_host.Tests
 	/// <summary>
 	/// Drives the real FormLoader on its own thread, with the device stand-in on a temporary HID_ROOT.
 	/// </summary>
-	public class FormLoaderTests : IDisposable
+	public partial class FormLoaderTests : IDisposable
 	{
 		protected readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		protected FormLoader form;
@@ -64,24 +64,24 @@ namespace usb_loader_host.Tests
 			Exception error = null;
 			Thread thread = new Thread(() =>
 			{
+				form = new FormLoader();
+				System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 				try
 				{
-					form = new FormLoader();
 					Field<TextBox>("textBox1").TextChanged += (sender, e) => texts.Add(((TextBox)sender).Text);
-					System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 					timer.Interval = 20;
 					timer.Tick += CloseBoxes;
 					timer.Start();
 					form.Show();
 					Until(() => Field<bool>("FileLoaded"), "the image");
 					body();
-					timer.Dispose();
-					form.Dispose();
 				}
 				catch (Exception e)
 				{
 					error = e;
 				}
+				timer.Dispose();
+				form.Dispose();
 			});
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
