@@ -17,12 +17,12 @@ namespace usb_loader_host.Tests
 	/// </summary>
 	public partial class FormLoaderTests : IDisposable
 	{
-		protected readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-		protected FormLoader form;
+		readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+		FormLoader form;
 		/// <summary>
 		/// What textBox1 showed, and the texts of the message boxes, each closed when found.
 		/// </summary>
-		protected readonly List<string> texts = new List<string>(), boxes = new List<string>();
+		readonly List<string> texts = new List<string>(), boxes = new List<string>();
 		Process device;
 
 		public FormLoaderTests()
@@ -36,7 +36,7 @@ namespace usb_loader_host.Tests
 			Directory.Delete(root, true);
 		}
 
-		protected void PlugIn([CallerFilePath] string here = "")
+		void PlugIn([CallerFilePath] string here = "")
 		{
 			string stub = Path.Combine(Path.GetDirectoryName(here), "../../stubs/hid_device.py");
 			ProcessStartInfo start = new ProcessStartInfo("python3", stub + " " + root);
@@ -46,7 +46,7 @@ namespace usb_loader_host.Tests
 			device.StandardOutput.ReadLine();
 		}
 
-		protected void Unplug()
+		void Unplug()
 		{
 			if (device == null)
 				return;
@@ -58,7 +58,7 @@ namespace usb_loader_host.Tests
 		/// <summary>
 		/// Makes and shows the form with HID_ROOT set, then runs body on the form's thread.
 		/// </summary>
-		protected void Run(Action body)
+		void Run(Action body)
 		{
 			Environment.SetEnvironmentVariable("HID_ROOT", root);
 			Exception error = null;
@@ -105,7 +105,7 @@ namespace usb_loader_host.Tests
 		/// <summary>
 		/// Pumps the form's messages until done holds.
 		/// </summary>
-		protected static void Until(Func<bool> done, string what)
+		static void Until(Func<bool> done, string what)
 		{
 			Stopwatch watch = Stopwatch.StartNew();
 			while (!done())
@@ -116,12 +116,12 @@ namespace usb_loader_host.Tests
 			}
 		}
 
-		protected T Field<T>(string name)
+		T Field<T>(string name)
 		{
 			return (T)typeof(FormLoader).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 		}
 
-		protected string Label
+		string Label
 		{
 			get { return Field<Label>("lb_verson").Text; }
 		}

@@ -126,7 +126,7 @@ namespace usb_loader_host.Tests
 		}
 
 		/// <summary>
-		/// Runs the update's state machine from a request that waits for its answer.
+		/// Puts the update's state machine where it waits for the answer to request.
 		/// </summary>
 		void Waiting(string request, bool answered)
 		{
