@@ -286,6 +286,7 @@ namespace usb_loader_host
             System.IO.Stream s = assm.GetManifestResourceStream(resourceName);
             System.IO.StreamReader rd = new System.IO.StreamReader(s);
             string fileText = rd.ReadToEnd();
+            rd.Close();
             /*!
             解码 hex文件
             */
@@ -990,12 +991,12 @@ namespace usb_loader_host
             System.IO.Stream s = assm.GetManifestResourceStream(resourceName);
             System.IO.StreamReader rd = new System.IO.StreamReader(s);
             string fileText = rd.ReadToEnd();
+            rd.Close();
             /*!
             解码 hex文件
             */
             BinBuffer = ConvertToBin(fileText);
             isBootupdate = true;
-            FileLoaded = true;
 
             btn_boot.Enabled = false;
             btn_app.Enabled = true;
