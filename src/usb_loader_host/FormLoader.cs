@@ -301,7 +301,7 @@ namespace usb_loader_host
 		/*!
           加载 hex 文件
 		*/
-		private void buttonCheckDevice_Click(object sender, System.EventArgs e)
+		private void btn_app_Click(object sender, System.EventArgs e)
 		{
             loadApp();
         }
@@ -1113,7 +1113,7 @@ namespace usb_loader_host
             this.btn_app.Text = "Load App File";
             this.btn_app.UseVisualStyleBackColor = true;
             this.btn_app.Visible = false;
-            this.btn_app.Click += new System.EventHandler(this.buttonCheckDevice_Click);
+            this.btn_app.Click += new System.EventHandler(this.btn_app_Click);
             // 
             // PacketCounter
             // 

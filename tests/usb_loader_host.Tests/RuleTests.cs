@@ -41,7 +41,7 @@ namespace usb_loader_host.Tests
 				Assert.Equal("file length:1504", Label);
 				Assert.True(Field<Button>("btn_app").Enabled);
 				Assert.False(Field<Button>("btn_boot").Enabled);
-				Call("buttonCheckDevice_Click", null, EventArgs.Empty);
+				Call("btn_app_Click", null, EventArgs.Empty);
 				Assert.Equal("file length:2608", Label);
 				Assert.True(Field<Button>("btn_boot").Enabled);
 				Assert.False(Field<Button>("btn_app").Enabled);
