@@ -872,10 +872,10 @@ namespace usb_loader_host
 		private byte[]  ConvertToBin(string HexFile)
 		{
 			int cp =0;
-			int addL = 0;
-			int addH = 0;
+			int recordLength = 0;
+			int recordType = 0;
 			int addr = 0;
-			int buff;
+			int recordEnd;
 			int addrs = 0;
 			byte[] bin = new byte[128*1024];
 			string hex ;
@@ -900,25 +900,25 @@ namespace usb_loader_host
 				{
 					cp ++;
 					hex = HexFile.Substring(cp,2);
-					addL = Int32.Parse(hex,System.Globalization.NumberStyles.HexNumber);
+					recordLength = Int32.Parse(hex,System.Globalization.NumberStyles.HexNumber);
 					cp += 2;
 
 					hex = HexFile.Substring(cp,4);
 					addr = Int32.Parse(hex,System.Globalization.NumberStyles.HexNumber);
 					cp += 4;
 					hex=HexFile.Substring(cp,2);
-					addH = Int32.Parse(hex,System.Globalization.NumberStyles.HexNumber);
+					recordType = Int32.Parse(hex,System.Globalization.NumberStyles.HexNumber);
 					cp += 2;
-					if(addH == 4)
+					if(recordType == 4)
 					{
 						hex = HexFile.Substring(cp,4);
 						addrs = Int32.Parse(hex,System.Globalization.NumberStyles.HexNumber);
 						addrs<<=16;
 						cp += 4;
 					}
-					else if(addH == 0)
+					else if(recordType == 0)
 					{
-						for(int j=0;j<addL;j++)
+						for(int j=0;j<recordLength;j++)
 						{
 							hex= HexFile.Substring(cp,2);
 							cp += 2;
@@ -936,11 +936,10 @@ namespace usb_loader_host
 						// The record checksum is read past and never verified.
 						hex = HexFile.Substring(cp,2);
 						cp += 2;
-						// buff is the end offset of this record, so max_add ends up as the highest
-						// end offset.
-						buff = addrs+addr-0x08004000;
-						if(max_add <= buff)
-							max_add = buff;
+						// max_add ends up as the highest end offset of any data record.
+						recordEnd = addrs+addr-0x08004000;
+						if(max_add <= recordEnd)
+							max_add = recordEnd;
 					}
 				}
 				cp ++;
