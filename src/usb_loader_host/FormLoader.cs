@@ -532,7 +532,7 @@ namespace usb_loader_host
 		private void outCheckResult()
 		{
 			outPacket[0] = 0x00;
-			outPacket[1] = 0x04;
+			outPacket[1] = (byte)REQENUM.get_result;
 			for(int i=2;i<33;i++)
 				outPacket[i] = 0x00;
 			if (usb.SpecifiedDevice != null)
@@ -553,7 +553,7 @@ namespace usb_loader_host
 		private void outGetDviceInfomation()
 		{
 			outPacket[0] = 0x00;
-			outPacket[1] = 0x00;
+			outPacket[1] = (byte)REQENUM.get_information;
 			for(int i = 2;i < 33;i++)
 				outPacket[i] = 0x00;
 			if(usb.SpecifiedDevice != null)
@@ -580,7 +580,7 @@ namespace usb_loader_host
 			for(int i = 0;i < max_add;i++)
 				checkSum += BinBuffer[i];
 			outPacket[0] = 0x00;
-			outPacket[1] = 0x01;
+			outPacket[1] = (byte)REQENUM.start_updata;
                 outPacket[2] = (byte)((max_add >> 24) & 0xff);
                 outPacket[3] = (byte)((max_add >> 16) & 0xff);
                 outPacket[4] = (byte)((max_add >> 8) & 0xff);
@@ -608,7 +608,7 @@ namespace usb_loader_host
 		private void outExecutApp()
 		{
 			outPacket[0] = 0x00;
-			outPacket[1] = 0x05;
+			outPacket[1] = (byte)REQENUM.execute_application;
 			for(int i=2;i<33;i++)
 				outPacket[i] = 0x00;
 			if(usb.SpecifiedDevice != null)
@@ -673,8 +673,8 @@ namespace usb_loader_host
 		private Boolean checkResultACK()
 		{
 			int i = 0;
-			// Accepted only when byte 1 echoes command 0x04 and byte 2 is 0x01.
-			if(inPacket[1] != 0x04)
+			// Accepted only when byte 1 echoes the get_result command and byte 2 is 0x01.
+			if(inPacket[1] != (byte)REQENUM.get_result)
 				i++;
 			if(inPacket[2] != 0x01)
 				i++;
@@ -688,7 +688,7 @@ namespace usb_loader_host
 		private Boolean checkDeviceInformationACK()
 		{
 			int i=0;
-			if(inPacket[1] != 0x00)
+			if(inPacket[1] != (byte)REQENUM.get_information)
 				i++;
 			/*!
 				第一字节是命令号，第二字节为设备类型
@@ -816,7 +816,7 @@ namespace usb_loader_host
 				vectorBytes = max_add-vector;
 			}
 			outPacket[0] = 0x00;
-			outPacket[1] = 0x02;
+			outPacket[1] = (byte)REQENUM.start_vector;
 			outPacket[2] = (byte)((vector >> 24) & 0xff);
 			outPacket[3] = (byte)((vector >> 16) & 0xff);
 			outPacket[4] = (byte)((vector >> 8) & 0xff);
@@ -840,7 +840,7 @@ namespace usb_loader_host
 		private Boolean outVectorCode()
 		{
 			outPacket[0] = 0x00;
-			outPacket[1] = 0x03;
+			outPacket[1] = (byte)REQENUM.send_code;
 			// Copies at most 31 image bytes into bytes 2-32 and stops at the block length; the
 			// rest are zero. Returns true once the whole block is sent.
 			for(int i=0;i<31;i++)
