@@ -320,9 +320,9 @@ namespace usb_loader_host
                     usb.VendorId = 0;
                     usb.CheckDevicePresent();
                 }
-                catch (Exception e5)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(e5.ToString());
+                    MessageBox.Show(ex.ToString());
                 }
             }
             
